@@ -1,5 +1,5 @@
 using System;
-using SHB;
+using static ExtremeKnuckle.SHB;
 using UnityEngine;
 
 namespace ExtremeKnuckle

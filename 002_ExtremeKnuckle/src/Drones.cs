@@ -1,4 +1,4 @@
-using SHB;
+using static ExtremeKnuckle.SHB;
 using UnityEngine;
 
 namespace ExtremeKnuckle

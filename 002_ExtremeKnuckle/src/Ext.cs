@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
 using HarmonyLib;
-using SHB;
+using static ExtremeKnuckle.SHB;
 using UnityEngine;
 
 namespace ExtremeKnuckle

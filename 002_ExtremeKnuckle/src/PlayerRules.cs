@@ -1,5 +1,5 @@
 using UnityEngine;
-using SHB;
+using static ExtremeKnuckle.SHB;
 
 namespace ExtremeKnuckle
 {

@@ -4,7 +4,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using SHB;
+using static ExtremeKnuckle.SHB;
 
 namespace ExtremeKnuckle
 {
@@ -13,7 +13,7 @@ namespace ExtremeKnuckle
     /// this plugin does not load.
     /// </summary>
     [BepInPlugin(GUID, NAME, VERSION)]
-    [BepInDependency("com.eltatia.superhardknuckle", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency("com.wkmods.superhardknuckle", BepInDependency.DependencyFlags.HardDependency)]
     public class Plugin : BaseUnityPlugin
     {
         public const string GUID = "com.eltatia.extremeknuckle";

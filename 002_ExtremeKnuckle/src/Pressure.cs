@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using SHB;
+using static ExtremeKnuckle.SHB;
 
 namespace ExtremeKnuckle
 {

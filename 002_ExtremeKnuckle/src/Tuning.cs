@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using SHB;
+using static ExtremeKnuckle.SHB;
 using UnityEngine;
 
 namespace ExtremeKnuckle
