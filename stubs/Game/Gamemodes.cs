@@ -13,7 +13,6 @@ public class ProgressionUnlock : ScriptableObject
     public bool state = true;
     public string unlockHint = "", unlockTitle = "", unlockDescription = "";
     public bool showProgression;
-    public bool IsUnlocked() => state && unlockRequirements.Count >= 0;
 }
 
 public class GamemodeSetting : ScriptableObject
@@ -91,9 +90,9 @@ public class UI_GamemodeSetting : MonoBehaviour
     /// <summary>The button shows the setting and whether its unlock is reached.</summary>
     public void Initialize(GamemodeSetting setting, UI_GamemodeScreen_Panel panel)
     {
+        locked = !setting.unlock.state || setting.unlock.unlockRequirements.Count < 0;
         this.setting = setting;
         this.panel = panel;
-        locked = !setting.unlock.state || setting.unlock.unlockRequirements.Count < 0;
     }
 }
 
