@@ -157,7 +157,7 @@ namespace Host
             var player = new GameObject("Player");
             player.AddComponent<ENT_Player>().cam = new GameObject("Camera").transform;
             player.GetComponent<ENT_Player>().cam.SetParent(player.transform);
-            new GameObject("Inventory").AddComponent<Inventory>();
+            player.AddComponent<Inventory>();
             var mass = new GameObject("Mass");
             mass.transform.position = new Vector3(0f, -500f, 0f);
             mass.AddComponent<DEN_DeathFloor>();

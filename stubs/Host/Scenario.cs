@@ -222,7 +222,7 @@ namespace Host
                 case IEnumerable _: return "[...]";
             }
             Type t = v.GetType();
-            if (t.IsPrimitive || t.IsEnum || t.Namespace == "UnityEngine" || depth >= 1) return System.Convert.ToString(v, Inv);
+            if (t.IsPrimitive || t.IsEnum || t.Namespace == "UnityEngine" || depth >= 2) return System.Convert.ToString(v, Inv);
             return "{" + string.Join(", ", Fields(t).Select(f => f.Name + "=" + Format(f.GetValue(v), depth + 1))) + "}";
         }
 

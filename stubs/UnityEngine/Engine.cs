@@ -54,7 +54,7 @@ namespace UnityEngine
 
         internal static void Wake(Component c)
         {
-            if (!(c is MonoBehaviour mb) || mb.destroyed) return;
+            if (!(c is MonoBehaviour mb) || mb.destroyed || !c.gameObject.InScene) return;
             if (!mb.awoken) { mb.awoken = true; Send(mb, "Awake"); }
             if (mb.enabled && !mb.destroyed) Send(mb, "OnEnable");
         }
