@@ -173,8 +173,6 @@ namespace Host
             }
             M_Subregion sub = assets.TryGetValue(a[1], out UnityEngine.Object o) && o is M_Subregion s ? s : NewAsset<M_Subregion>(a[1]);
             if (sub.subregionName == null) sub.subregionName = a[1];
-            if (!region.subregionGroups.Any(g => g.subregions.Contains(sub)))
-                region.subregionGroups.Add(new M_Region.SubregionGroup { subregions = { sub } });
             if (!labels.TryGetValue(a[2], out GameObject levelObject) || levelObject == null)
             {
                 levelObject = labels[a[2]] = new GameObject(a[2]);
