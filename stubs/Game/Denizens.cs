@@ -156,7 +156,7 @@ public class DEN_Tracker : Denizen { }
 public class DEN_Pseudopod : Denizen { }
 public class DEN_SimpleChaseKiller : Denizen { }
 
-/// <summary>The Mass: rises at its speed times the multiplier.</summary>
+/// <summary>The Mass: rises at its speed times the multiplier and the current area's own multipliers.</summary>
 public class DEN_DeathFloor : GameEntity
 {
     public static DEN_DeathFloor instance;
@@ -165,7 +165,12 @@ public class DEN_DeathFloor : GameEntity
     public float globalVolume = 1f;
     void Awake() { instance = this; }
     public void SetUpdateSpeedMultiplier(float mult) { speedMultiplier = mult; }
-    void Update() { transform.position = transform.position + Vector3.up * (speed * speedMultiplier * Time.deltaTime); }
+    void Update()
+    {
+        float area = (CL_EventManager.currentSubregion != null ? CL_EventManager.currentSubregion.massSpeedMult : 1f)
+                   * (CL_EventManager.currentLevel != null ? CL_EventManager.currentLevel.massSpeedMult : 1f);
+        transform.position = transform.position + Vector3.up * (speed * speedMultiplier * area * Time.deltaTime);
+    }
 }
 
 public class DEN_Deathwall : MonoBehaviour { public float speed = 2f; }

@@ -94,6 +94,8 @@ namespace Host
             if (name == "game") return CL_GameManager.gMan?.gameObject ?? throw new InvalidOperationException("no game manager: start a run first");
             if (labels.TryGetValue(name, out GameObject g)) return g;
             if (assets.TryGetValue(name, out UnityEngine.Object o)) return o;
+            int dot = name.IndexOf('.');
+            if (dot > 0) return name.Substring(dot + 1).Split('.').Aggregate(Target(name.Substring(0, dot)), GetMember);
             throw new ScenarioError("unknown label or asset '" + name + "'");
         }
 
@@ -156,9 +158,14 @@ namespace Host
             return null;
         }
 
+        /// <summary>An index one past the end of a list adds a new element there.</summary>
         static object GetMember(object o, string name)
         {
-            if (int.TryParse(name, out int i)) return ((IList)o)[i];
+            if (int.TryParse(name, out int i))
+            {
+                if (o is IList list && !list.IsFixedSize && i == list.Count) list.Add(Activator.CreateInstance(o.GetType().GetGenericArguments()[0]));
+                return ((IList)o)[i];
+            }
             MemberInfo m = Member(o.GetType(), name) ?? throw new ScenarioError("no field " + name + " on " + o.GetType().Name);
             return m is FieldInfo f ? f.GetValue(o) : ((PropertyInfo)m).GetValue(o);
         }
