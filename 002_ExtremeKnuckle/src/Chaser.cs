@@ -45,7 +45,7 @@ namespace ExtremeKnuckle
             {
                 // Null the reference right away. Otherwise every following Tick would push spawnAt
                 // another 25s ahead, and the chaser would never come back.
-                if (hunter != null)
+                if ((object)hunter != null)
                 {
                     hunter = null;
                     spawnAt = Time.time + RespawnDelay;

@@ -109,17 +109,24 @@ public class ENT_Player : GameEntity
     /// <summary>On ground when a collider is right below the feet.</summary>
     public bool IsGrounded(bool strict) => !falling && Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, 0.3f, ~0, QueryTriggerInteraction.Ignore);
 
-    /// <summary>Landing: falls beyond 8 m hurt, 5 health a metre.</summary>
+    /// <summary>Landing: falls beyond 20 m hurt, 1 health a metre.</summary>
     public void FallingDamage()
     {
         if (!falling) return;
         falling = false;
         float fell = curFallDistance;
         curFallDistance = 0f;
-        if (fell > 8f && ignoreFallDamageTime <= 0f) Damage(DamageInfo.CreateDamageInfo((fell - 8f) * 5f, "falling"));
+        if (fell > 20f && ignoreFallDamageTime <= 0f) Damage(DamageInfo.CreateDamageInfo(fell - 20f, "falling"));
     }
 
-    public override bool Damage(DamageInfo info) => base.Damage(info);
+    /// <summary>The hit's force pushes the player.</summary>
+    public Vector3 knockback;
+
+    public override bool Damage(DamageInfo info)
+    {
+        knockback = info.force;
+        return base.Damage(info);
+    }
 
     public Perk AddPerk(Perk perk, int stack, bool silent)
     {

@@ -104,6 +104,7 @@ namespace Host
                     {
                         info.sourceObject = (GameObject)Target(a[2]);
                         info.sourceEntity = info.sourceObject.GetComponent<GameEntity>();
+                        info.force = (e.transform.position - info.sourceObject.transform.position).normalized;
                     }
                     Console.WriteLine("= " + Format(e.Damage(info), 0));
                     break;

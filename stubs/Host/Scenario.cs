@@ -96,6 +96,8 @@ namespace Host
             if (assets.TryGetValue(name, out UnityEngine.Object o)) return o;
             int dot = name.IndexOf('.');
             if (dot > 0) return name.Substring(dot + 1).Split('.').Aggregate(Target(name.Substring(0, dot)), GetMember);
+            GameObject named = Engine.SceneRoots().SelectMany(r => r.GetComponentsInChildren<Transform>(false)).Select(t => t.gameObject).FirstOrDefault(x => x.name == name);
+            if (named != null) return named;
             throw new ScenarioError("unknown label or asset '" + name + "'");
         }
 
