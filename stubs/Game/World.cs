@@ -3,9 +3,15 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class HandholdModule { }
+public class HandholdModule : MonoBehaviour { }
 public class HandholdModule_Timer : HandholdModule { public bool onlyRunWhenHolding = true; public float timer = 4f; }
-public class CL_Handhold : MonoBehaviour { public List<HandholdModule> modules = new List<HandholdModule>(); }
+
+/// <summary>A handhold runs the module components on its object.</summary>
+public class CL_Handhold : MonoBehaviour
+{
+    public List<HandholdModule> modules = new List<HandholdModule>();
+    void Awake() { modules.AddRange(GetComponents<HandholdModule>()); }
+}
 public class CL_Handhold_Breakable : CL_Handhold { public float maxHoldTime = 3f; }
 
 public class UT_PathMover : MonoBehaviour
@@ -35,11 +41,10 @@ public class ENV_VendingMachine : MonoBehaviour
     public int localSeed = 1;
     public int redraws;
 
-    /// <summary>One button per purchase, all available.</summary>
+    /// <summary>One button per purchase; a new button is available.</summary>
     public void GenerateOptions()
     {
-        buttons = new List<VendingButton>();
-        foreach (Purchase p in purchaseList) buttons.Add(new VendingButton { purchase = p });
+        for (int i = buttons.Count; i < purchaseList.Count; i++) buttons.Add(new VendingButton { purchase = purchaseList[i] });
         UpdateButtons();
     }
 

@@ -56,6 +56,7 @@ namespace Host
         {
             Engine.OnException = e => new ManualLogSource("Unity").LogError(e.GetType().Name + ": " + e.Message);
             UnityEngine.Random.InitState(0);
+            Assembly.Load("AstarPathfindingProject");
             CL_AssetManager.database = ScriptableObject.CreateInstance<WKAssetDatabase>();
             LoadPlugins();
             TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
