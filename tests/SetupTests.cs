@@ -59,6 +59,7 @@ namespace Tests
             Assert.Contains("game.hardmode = true", on);
             Assert.Contains("game.activeSettings = hardmode, survival, skmod_super", on);
             Assert.Contains("game.leaderboardsDisabled = true", on);
+            Assert.DoesNotContain("Max health halved", log);
             Assert.Contains("M_Subregion.chance = 1\nHabitation_BodyCavity.M_Subregion.guaranteeIfNotVisited = true", on);
             string off = After(log, "show game");
             Assert.Contains("game.hardmode = false", off);
