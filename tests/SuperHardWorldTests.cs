@@ -92,6 +92,9 @@ namespace Tests
                 "set game isPaused true\nframes 300\ncount Denizen_Remains\nset game isPaused false\nframes 300\ncount Denizen_Remains\n");
             Assert.Equal(new[] { "1", "1", "2" }, Regex.Matches(log, @"count Denizen_Remains = (\d+)").Select(m => m.Groups[1].Value));
             Assert.Matches(@"Remains spawned at \((-?\d+\.\d+), 0\.10", log);
+            string retry = game.Play("prefab denizen Denizen_Remains DEN_Remains_Active\nprefab entity NewFloor BoxCollider\nset NewFloor size 100,1,100\nset NewFloor center 0,-0.5,0\n" +
+                Run + "run Campaign\ncall - UnityEngine.Object.Destroy Floor\nframes 6 1\nspawn NewFloor 0 0 0\nframes 10 1\ncount Denizen_Remains\nframes 5 1\ncount Denizen_Remains\n");
+            Assert.Equal(new[] { "0", "1" }, Regex.Matches(retry, @"count Denizen_Remains = (\d+)").Select(m => m.Groups[1].Value));
             var m = Regex.Match(log, @"Remains spawned at \((-?[\d.]+), [\d.]+, (-?[\d.]+)\)");
             float x = float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), z = float.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
             Assert.InRange(System.MathF.Sqrt(x * x + z * z), 14f, 26f);

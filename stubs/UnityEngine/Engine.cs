@@ -198,11 +198,12 @@ namespace UnityEngine
             return copy;
         }
 
-        static readonly Assembly EngineAssembly = typeof(Object).Assembly;
+        /// <summary>The object model's own bookkeeping, which a copy gets anew.</summary>
+        static readonly Type[] Plumbing = { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(ScriptableObject) };
 
         static void CopyFields(object from, object to, Dictionary<object, object> map, bool plain = false)
         {
-            for (Type t = from.GetType(); t != null && t != typeof(object) && (plain || t.Assembly != EngineAssembly); t = t.BaseType)
+            for (Type t = from.GetType(); t != null && t != typeof(object) && (plain || !Plumbing.Contains(t)); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     f.SetValue(to, CopyValue(f.GetValue(from), map));
         }
