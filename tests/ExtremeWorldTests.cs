@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static Tests.GameFolder;
 
 namespace Tests
 {
@@ -8,8 +9,6 @@ namespace Tests
     public class ExtremeWorldTests
     {
         const string Run = "gamemode Campaign hardmode \"Hard Mode\" survival \"Survival\"\nselect Campaign skmod_extreme\nrun Campaign\n";
-        static string In(string region, string sub, string level) => "area " + region + " " + sub + " " + level + "\nframes 30\n";
-        static string[] Values(string log, string pattern) => Regex.Matches(log, pattern).Select(m => m.Groups[1].Value).ToArray();
 
         [Fact]
         public void EnemiesAreTunedOnceByFamilyWithZoneBonusAndCopies()

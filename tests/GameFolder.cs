@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace Tests
 {
@@ -55,6 +56,12 @@ namespace Tests
             if (exit != 0) throw new Exception("host exited " + exit + ":\n" + output);
             return output;
         }
+
+        /// <summary>Scenario lines that move the player into an area and let the zone be seen.</summary>
+        public static string In(string region, string sub, string level) => "area " + region + " " + sub + " " + level + "\nframes 30\n";
+
+        /// <summary>The first group of each match in the host's output.</summary>
+        public static string[] Values(string log, string pattern) => Regex.Matches(log, pattern).Select(m => m.Groups[1].Value).ToArray();
 
         public void Dispose() { try { Directory.Delete(Dir, true); } catch (IOException) { } }
     }

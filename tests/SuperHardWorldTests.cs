@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static Tests.GameFolder;
 
 namespace Tests
 {
@@ -8,7 +9,6 @@ namespace Tests
     public class SuperHardWorldTests
     {
         const string Run = "gamemode Campaign hardmode \"Hard Mode\" survival \"Survival\"\nselect Campaign skmod_super\n";
-        static string In(string region, string sub, string level) => "area " + region + " " + sub + " " + level + "\nframes 30\n";
         static string Hab => In("M3_Habitation", "Hall", "hab_01");
         static int Count(string log, string name) => int.Parse(Regex.Matches(log, "count " + name + " = (\\d+)")[^1].Groups[1].Value);
 
