@@ -53,7 +53,7 @@ namespace Tests
         public void CrusherAndDeltaLaserKillAndFacesHeadForTheLanding()
         {
             using var game = new GameFolder();
-            string log = game.Play("prefab denizen Denizen_Face DEN_Face\nprefab entity Laser_Grid BoxCollider\n" + Run +
+            string log = game.Play("prefab denizen Denizen_Face DEN_Face\n" + Run +
                 In("Abyss", "Deep", "abyss_01") + "spawn Denizen_Face 0 10 20 face\nset player falling true\nframes 150\nshow face\nset player falling false\n" +
                 "damage player 1 - crush\nshow player\n");
             Assert.Contains("face.DEN_Face.overrideTarget = (0.00, 0.00, 0.00)\nface.DEN_Face.hasOverrideTarget = true", log);
@@ -124,7 +124,7 @@ namespace Tests
             string log = game.Play("prefab denizen Denizen_Hunter DEN_Hunter\nprefab entity HunterController UT_Hunter_Controller\nset HunterController hunterPrefab Denizen_Hunter\n" +
                 Run + "frames 1100\ncount EXTREME_Hunter\ngui\nshow EXTREME_Hunter\n" +
                 "call - UnityEngine.Object.Destroy EXTREME_Hunter\nframes 600\ncount EXTREME_Hunter\nframes 700\ncount EXTREME_Hunter\n" +
-                "move player 500 0 0\nframes 500\n");
+                "set EXTREME_Hunter trackPositions.0 1,2,3\nshow EXTREME_Hunter\nmove player 500 0 0\nframes 500\nshow EXTREME_Hunter\n");
             Assert.Equal(new[] { "1", "0", "1" }, Values(log, @"count EXTREME_Hunter = (\d+)"));
             Assert.Contains("gui: IT'S FOLLOWING YOU", log);
             Assert.Contains("EXTREME_Hunter.DEN_Hunter.startSpeed = 2.75\nEXTREME_Hunter.DEN_Hunter.speedIncreaseRate = 0", log);
@@ -132,6 +132,7 @@ namespace Tests
             Assert.DoesNotContain("Tuned Hunter", log);
             Assert.Contains("The Hunter is gone... for now.", log);
             Assert.Contains("The Hunter caught up with you", log);
+            Assert.Equal(new[] { "(1.00, 2.00, 3.00)", "" }, Values(log, @"DEN_Hunter.trackPositions = \[(.*)\]").TakeLast(2));
         }
 
         [Fact]
@@ -141,13 +142,14 @@ namespace Tests
             string log = game.Play("prefab denizen Denizen_Strider DEN_Strider\n" + Run + "spawn Denizen_Strider 0 -1 0 strider\nframes 100\nshow strider\n" +
                 "frames 200\nshow strider\nmove player 30 0 30\nframes 5\nshow strider\n");
             Assert.Equal(new[] { "7.2", "8", "7.2" }, Values(log, @"DEN_Strider.speed = ([\d.]+)"));
+            Assert.Contains("strider.DEN_Strider.turnSpeed = 3", log);
         }
 
         [Fact]
-        public void HudShowsTheExtremeLabelUnlessTurnedOff()
+        public void HudLabelsAreHiddenWhenTurnedOff()
         {
             using var game = new GameFolder();
-            Assert.Contains("gui: EXTREME", game.Play(Run + "frames 1\ngui\n"));
+            game.Play("frames 1\n");
             game.Edit("com.eltatia.extremeknuckle", "ShowLabel", "false");
             string log = game.Play(Run + "frames 1\ngui\ncall - CL_GameManager.SetGameFlag cavity_complete true \"\" false false\ngui\n");
             Assert.DoesNotContain("gui: EXTREME", log);

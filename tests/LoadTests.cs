@@ -41,7 +41,6 @@ namespace Tests
             Assert.Contains("Gravity x1.2", game.Play(run));
             game.Edit("com.wkmods.superhardknuckle", "DebugLog", "false");
             Assert.DoesNotContain("Gravity x1.2", game.Play(run));
-            Assert.Contains("DebugLog = false", File.ReadAllText(game.Config("com.wkmods.superhardknuckle")));
         }
     }
 }

@@ -28,12 +28,14 @@ namespace Tests
                 "area Somewhere Silo_Nest_Link hall_01\nframes 30\n" +
                 "area Somewhere Else abyss_01\nframes 30\n" +
                 "area Somewhere Habitation_BodyCavity hall_02\nframes 30\n" +
-                "area The_Nest Mother_Room deep_01\nframes 30\n");
+                "area The_Nest Mother_Room deep_01\nframes 30\n" +
+                "subregion Nest_Final 0\nset The_Nest subregionGroups.0.subregions.0 Nest_Final\narea The_Nest Nest_Final final_01\nframes 30\n");
             Assert.Contains("Zone = Silos   [M1_Silos", log);
             Assert.Contains("Zone = Nest   [Somewhere", log);
             Assert.Contains("Zone = Abyss   [Somewhere", log);
             Assert.Contains("Zone = Habitation (body cavity)", log);
-            Assert.Contains("Zone = Nest (last section)", log);
+            Assert.Contains("Zone = Nest (last section)   [The_Nest The_Nest / Mother_Room", log);
+            Assert.Contains("Zone = Nest (last section)   [The_Nest The_Nest / Nest_Final", log);
         }
 
         [Fact]

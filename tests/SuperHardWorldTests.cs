@@ -18,14 +18,14 @@ namespace Tests
             using var game = new GameFolder();
             string log = game.Play("subregion Habitation_BodyCavity 0\nsubregion Plain_Sub 0\n" +
                 "prefab denizen Denizen_EngravedDoor DEN_EngravedDoor\nprefab entity DoorSpawner UT_SpawnEntityByID\nset DoorSpawner idToSpawn Denizen_EngravedDoor\n" +
-                "prefab entity Spawner_roach_explosive UT_SpawnChance\nset Spawner_roach_explosive spawnSettings.chance 0\n" +
+                "prefab denizen Denizen_Roach_Explosive DEN_BasicDenizen\nprefab entity RoachChance UT_SpawnChance\nset RoachChance onSuccess.persistentTargets.0 Denizen_Roach_Explosive\nset RoachChance spawnSettings.chance 0\n" +
                 "prefab entity TurretChance UT_EventChance\nset TurretChance spawnSettings.chance 0\n" + Run + "run Campaign\n" + Hab +
                 "call Habitation_BodyCavity.spawnSettings SpawnTable.SpawnSettings.RandomCheck\ncall Plain_Sub.spawnSettings SpawnTable.SpawnSettings.RandomCheck\n" +
-                "spawn Spawner_roach_explosive 0 0 0 rs\ncall rs UT_SpawnChance.Check\nspawn TurretChance 0 0 0 tc\ncall tc UT_EventChance.Check\n" +
+                "spawn RoachChance 0 0 0 rs\ncall rs UT_SpawnChance.Check\nspawn TurretChance 0 0 0 tc\ncall tc UT_EventChance.Check\n" +
                 "spawn DoorSpawner 0 0 0 ds\n" + string.Concat(System.Linq.Enumerable.Repeat("call ds UT_SpawnEntityByID.Spawn\n", 30)) + "count Denizen_EngravedDoor\n");
             Assert.Contains("'body cavity forced' on: subregion habitation_bodycavity", log);
             Assert.Contains("= true\n> call Plain_Sub.spawnSettings SpawnTable.SpawnSettings.RandomCheck\n= false", log);
-            Assert.Contains("'red roach always' on: ut_spawnchance", log);
+            Assert.Contains("'red roach always' on: ut_spawnchance  roachchance(clone) hab_01 denizen_roach_explosive", log);
             Assert.Contains("'turrets always' on: ut_eventchance", log);
             Assert.Contains("'engraved door 40%'", log);
             Assert.InRange(Count(log, "Denizen_EngravedDoor"), 3, 27);
@@ -57,10 +57,11 @@ namespace Tests
         public void AbyssFacesAreToppedUpWithinTheirCap()
         {
             using var game = new GameFolder();
+            string Kill(int n) => string.Concat(Enumerable.Repeat("call - UnityEngine.Object.Destroy \"Denizen_Face(Clone)\"\n", n)) + "frames 400\ncount Denizen_Face\n";
             string log = game.Play("prefab denizen Denizen_Face DEN_Face\n" + Run + "run Campaign\n" + In("Abyss", "Deep", "abyss_01") +
-                "spawn Denizen_Face 0 10 0 face\nframes 100\ncount Denizen_Face\n" +
-                string.Concat(System.Linq.Enumerable.Range(0, 3).Select(i => "call - UnityEngine.Object.Destroy face\nframes 1\nset face dead true\n")) + "frames 400\ncount Denizen_Face\n");
-            Assert.Equal(5, Count(log.Substring(0, log.IndexOf("> call")), "Denizen_Face"));
+                "spawn Denizen_Face 0 10 0 face\nframes 100\ncount Denizen_Face\n" + Kill(4) + Kill(4) + Kill(2));
+            // Copies per visit stop at twice AbyssFaceCount 5: 4, 4, then 2 of the 4 wanted, then none.
+            Assert.Equal(new[] { "5", "5", "3", "1" }, Values(log, @"count Denizen_Face = (\d+)"));
             Assert.Contains("Abyss: faces topped up to 5", log);
         }
 
@@ -152,8 +153,9 @@ namespace Tests
         {
             using var game = new GameFolder();
             string log = game.Play(Run + "run Campaign\n" + Hab + "show mass\n" + In("M1_Silos", "Entrance", "silo_01") + "show mass\n" +
-                "subregion Mother_Room 1\nset Mother_Room massSpeedMult 0.5\n" + In("The_Nest", "Mother_Room", "mother_01") + "show mass\n");
-            Assert.Equal(new[] { "1.6", "0.96", "2" }, Regex.Matches(log, @"speedMultiplier = ([\d.]+)").Select(m => m.Groups[1].Value));
+                In("The_Nest", "Pools", "pools_01") + "show mass\n" + In("The_Nest", "Mother_Room", "mother_01") + "show mass\n" +
+                "set Mother_Room massSpeedMult 0.5\nframes 30\nshow mass\n");
+            Assert.Equal(new[] { "1.6", "0.96", "1.6", "1", "2" }, Regex.Matches(log, @"speedMultiplier = ([\d.]+)").Select(m => m.Groups[1].Value));
         }
 
         [Fact]

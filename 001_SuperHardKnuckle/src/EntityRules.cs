@@ -221,11 +221,8 @@ namespace SuperHardKnuckle
             if (faceClonesThisVisit >= Cfg.AbyssFaceCount.Value * 2) return;
 
             DEN_Face template = alive[0];
-            // The cap is only checked before the loop, so a pass can go over it. With
-            // AbyssFaceCount 4 the cap is 8 copies; at 7 made and 1 alive, this pass makes 3, for
-            // 10.
             int need = Cfg.AbyssFaceCount.Value - alive.Count;
-            for (int i = 0; i < need; i++)
+            for (int i = 0; i < need && faceClonesThisVisit < Cfg.AbyssFaceCount.Value * 2; i++)
             {
                 // The offset is anywhere inside a 12 m sphere, so a copy can appear above or below
                 // the template.

@@ -519,13 +519,8 @@ namespace SuperHardKnuckle
                 // 0.8 give 0.4, so want is 2.5 and the net speed is 1x.
                 want = Mathf.Abs(mult - 1f) > 0.01f ? 1f / mult : 1f;
             }
-            // Within 0.001 of 1 nothing is called, and the floor keeps whatever speed it already
-            // has.
-            if (Mathf.Abs(want - 1f) > 0.001f)
-            {
-                try { __instance.SetUpdateSpeedMultiplier(want); }
-                catch (Exception ex) { Util.LogOnce("mass", "Mass speed failed: " + ex.Message); }
-            }
+            try { __instance.SetUpdateSpeedMultiplier(want); }
+            catch (Exception ex) { Util.LogOnce("mass", "Mass speed failed: " + ex.Message); }
         }
     }
 }

@@ -74,12 +74,9 @@ namespace BepInEx.Logging
             catch (IOException) { }
         }
 
-        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
-        public void LogDebug(object data) { Log(LogLevel.Debug, data); }
     }
 }
 
@@ -141,7 +138,6 @@ namespace BepInEx.Configuration
         readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>(new DefinitionEq());
 
         public bool SaveOnConfigSet { get; set; } = true;
-        public string ConfigFilePath => path;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {

@@ -149,7 +149,7 @@ public class DEN_Hunter : Denizen
     public void ResetSegments() { curSpeed = startSpeed; }
 }
 
-public class DEN_Strider : Denizen { public float acceleration = 3f; }
+public class DEN_Strider : Denizen { public float acceleration = 3f; public float turnSpeed = 2f; }
 public class DEN_Mask : Denizen { void Update() { } }
 public class DEN_Phage : Denizen { public void OnAttackHit() { } }
 public class DEN_Tracker : Denizen { }

@@ -69,7 +69,7 @@ public static class WorldLoader
 
 public class Clickable : MonoBehaviour
 {
-    public class InteractionInfo { public GameObject interactor; }
+    public class InteractionInfo { }
 }
 
 public class CL_Button : Clickable
@@ -120,7 +120,6 @@ public class PerkModule_InjuryController
     public class InjuryType
     {
         public string name;
-        public float severity = 1f;
         public string GetInjury() => name;
     }
 }

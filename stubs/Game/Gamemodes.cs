@@ -84,15 +84,13 @@ public class Trinket : ScriptableObject
 public class UI_GamemodeSetting : MonoBehaviour
 {
     public GamemodeSetting setting;
-    public UI_GamemodeScreen_Panel panel;
     public bool locked;
 
     /// <summary>The button shows the setting and whether its unlock is reached.</summary>
     public void Initialize(GamemodeSetting setting, UI_GamemodeScreen_Panel panel)
     {
-        locked = !setting.unlock.state || setting.unlock.unlockRequirements.Count < 0;
+        locked = !setting.unlock.state;
         this.setting = setting;
-        this.panel = panel;
     }
 }
 

@@ -161,9 +161,8 @@ public class Inventory : MonoBehaviour
 public class HandItem : MonoBehaviour
 {
     public Item item;
-    public int uses;
     /// <summary>Uses the item in the hand.</summary>
-    public bool TryUse() { uses++; return true; }
+    public bool TryUse() => true;
 }
 
 public class HandItem_Buff_Grub : HandItem

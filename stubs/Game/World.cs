@@ -35,18 +35,17 @@ public class ENV_Vendor_Event : MonoBehaviour { public int cost = 10; }
 public class ENV_VendingMachine : MonoBehaviour
 {
     public class Purchase { public Item_Object itemObject; public int price = 5; }
-    public class VendingButton { public bool available = true; public Purchase purchase; }
+    public class VendingButton { public bool available = true; }
     public List<Purchase> purchaseList = new List<Purchase>();
     public List<VendingButton> buttons = new List<VendingButton>();
     public int localSeed = 1;
-    public int redraws;
 
     /// <summary>One button per purchase; a new button is available.</summary>
     public void GenerateOptions()
     {
-        for (int i = buttons.Count; i < purchaseList.Count; i++) buttons.Add(new VendingButton { purchase = purchaseList[i] });
+        for (int i = buttons.Count; i < purchaseList.Count; i++) buttons.Add(new VendingButton());
         UpdateButtons();
     }
 
-    public void UpdateButtons() { redraws++; }
+    public void UpdateButtons() { }
 }

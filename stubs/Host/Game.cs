@@ -11,7 +11,6 @@ namespace Host
     public partial class Scenario
     {
         UI_GamemodeScreen screen;
-        readonly Dictionary<string, M_Region> regions = new Dictionary<string, M_Region>();
 
         T Asset<T>(string name) where T : UnityEngine.Object =>
             assets.TryGetValue(name, out UnityEngine.Object o) && o is T t ? t : throw new ScenarioError("unknown " + typeof(T).Name + " '" + name + "'");
@@ -167,11 +166,8 @@ namespace Host
 
         void Area(string[] a)
         {
-            if (!regions.TryGetValue(a[0], out M_Region region))
-            {
-                region = regions[a[0]] = ScriptableObject.CreateInstance<M_Region>();
-                region.name = region.regionName = a[0];
-            }
+            M_Region region = assets.TryGetValue(a[0], out UnityEngine.Object r) && r is M_Region found ? found : NewAsset<M_Region>(a[0]);
+            if (region.regionName == null) region.regionName = a[0];
             M_Subregion sub = assets.TryGetValue(a[1], out UnityEngine.Object o) && o is M_Subregion s ? s : NewAsset<M_Subregion>(a[1]);
             if (sub.subregionName == null) sub.subregionName = a[1];
             if (!labels.TryGetValue(a[2], out GameObject levelObject) || levelObject == null)

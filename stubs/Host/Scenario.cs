@@ -160,7 +160,7 @@ namespace Host
             return null;
         }
 
-        /// <summary>An index one past the end of a list adds a new element there.</summary>
+        /// <summary>An index one past the end of a list adds a new element there (as in SetMember).</summary>
         static object GetMember(object o, string name)
         {
             if (int.TryParse(name, out int i))
@@ -174,7 +174,12 @@ namespace Host
 
         void SetMember(object o, string name, object value)
         {
-            if (int.TryParse(name, out int i)) { ((IList)o)[i] = value; return; }
+            if (int.TryParse(name, out int i))
+            {
+                var list = (IList)o;
+                if (!list.IsFixedSize && i == list.Count) list.Add(value); else list[i] = value;
+                return;
+            }
             MemberInfo m = Member(o.GetType(), name);
             if (m is FieldInfo f) f.SetValue(o, value); else ((PropertyInfo)m).SetValue(o, value);
         }

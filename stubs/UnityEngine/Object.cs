@@ -154,7 +154,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentTransform; set => SetParent(value); }
         public Transform root { get { Transform t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
-        public int childCount => children.Count;
         public Vector3 position
         {
             get => parentTransform == null ? localPosition : parentTransform.position + localPosition;

@@ -10,7 +10,6 @@ namespace UnityEngine
 
     public class Collider : Behaviour
     {
-        public bool isTrigger;
         internal virtual bool Ray(Vector3 origin, Vector3 dir, out float distance, out Vector3 normal) { distance = 0; normal = Vector3.zero; return false; }
         internal virtual float DistanceTo(Vector3 p) => float.MaxValue;
     }
@@ -64,9 +63,9 @@ namespace UnityEngine
 
     public static class Physics
     {
-        static IEnumerable<Collider> Colliders(QueryTriggerInteraction q) =>
+        static IEnumerable<Collider> Colliders() =>
             Object.FindObjectsByType<Collider>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
-                  .Where(c => c.enabled && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
+                  .Where(c => c.enabled);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
@@ -74,7 +73,7 @@ namespace UnityEngine
             Vector3 d = direction.normalized;
             float best = maxDistance;
             bool found = false;
-            foreach (Collider c in Colliders(q))
+            foreach (Collider c in Colliders())
             {
                 if (c.Ray(origin, d, out float dist, out Vector3 n) && dist <= best)
                 {
@@ -92,6 +91,6 @@ namespace UnityEngine
             Raycast(start, end - start, out hit, Vector3.Distance(start, end), layerMask, q);
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) =>
-            Colliders(q).Any(c => c.DistanceTo(position) <= radius);
+            Colliders().Any(c => c.DistanceTo(position) <= radius);
     }
 }
