@@ -106,7 +106,7 @@ namespace Tests
         public void MotherChaseStartsAtFiftyMetresAndEndsByEscapeOrDeath()
         {
             using var game = new GameFolder();
-            const string nest = "prefab denizen Denizen_Mother DEN_Mother\n" + Run + "area The_Nest Mother_Room mother_01\nframes 30\nspawn Denizen_Mother 0 0 45\nframes 10\ngui\n";
+            string nest = "prefab denizen Denizen_Mother DEN_Mother\n" + Run + In("The_Nest", "Mother_Room", "mother_01") + "spawn Denizen_Mother 0 0 45\nframes 10\ngui\n";
             string escaped = game.Play(nest + "move player 0 0 -60\nframes 10\ngui\nmove player 0 0 10\nframes 10\ngui\n");
             Assert.Contains("gui: SHE SEES YOU - RUN", escaped);
             Assert.Contains("gui: MOTHER: 15s", escaped);

@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using Xunit;
+using static Tests.GameFolder;
 
 namespace Tests
 {
@@ -24,12 +25,12 @@ namespace Tests
         {
             using var game = new GameFolder();
             string log = game.Play(Run + Start +
-                "area M1_Silos Pipeworks_A nest_01\nframes 30\n" +
-                "area Somewhere Silo_Nest_Link hall_01\nframes 30\n" +
-                "area Somewhere Else abyss_01\nframes 30\n" +
-                "area Somewhere Habitation_BodyCavity hall_02\nframes 30\n" +
-                "area The_Nest Mother_Room deep_01\nframes 30\n" +
-                "subregion Nest_Final 0\nset The_Nest subregionGroups.0.subregions.0 Nest_Final\narea The_Nest Nest_Final final_01\nframes 30\n");
+                In("M1_Silos", "Pipeworks_A", "nest_01") +
+                In("Somewhere", "Silo_Nest_Link", "hall_01") +
+                In("Somewhere", "Else", "abyss_01") +
+                In("Somewhere", "Habitation_BodyCavity", "hall_02") +
+                In("The_Nest", "Mother_Room", "deep_01") +
+                "subregion Nest_Final 0\nset The_Nest subregionGroups.0.subregions.0 Nest_Final\n" + In("The_Nest", "Nest_Final", "final_01"));
             Assert.Contains("Zone = Silos   [M1_Silos", log);
             Assert.Contains("Zone = Nest   [Somewhere", log);
             Assert.Contains("Zone = Abyss   [Somewhere", log);
@@ -43,8 +44,8 @@ namespace Tests
         {
             using var game = new GameFolder();
             string log = game.Play(Run + Start + "frames 100\nshow player\n" +
-                "area The_Nest Pools pool_01\nframes 30\nset player swimming true\nframes 50\nshow player\nset player swimming false\n" +
-                "area Abyss Drop abyss_01\nframes 30\nset player falling true\nset player curFallDistance 120\nframes 2\nshow player\n");
+                In("The_Nest", "Pools", "pool_01") + "set player swimming true\nframes 50\nshow player\nset player swimming false\n" +
+                In("Abyss", "Drop", "abyss_01") + "set player falling true\nset player curFallDistance 120\nframes 2\nshow player\n");
             Assert.Single(Regex.Matches(log, "Gravity x1.2"));
             Assert.Equal(11.772f, Field(Section(log, "show player"), "ENT_Player.gravity"), 3);
             Assert.Equal(92f, Field(log.Substring(0, log.IndexOf("> set player swimming false")), "ENT_Player.health"));
@@ -98,9 +99,9 @@ namespace Tests
             string log = game.Play("prefab denizen Denizen_Sturge DEN_BasicFlier\nprefab denizen Denizen_Turret DEN_Turret\nprefab denizen DEN_Hopper DEN_Hopper\n" +
                 Run + Start +
                 "damage player 5 - steam\n" +
-                "area M1_Silos Entrance silo_01\nframes 30\nspawn Denizen_Sturge 5 0 5 sturge\ndamage player 5 sturge\n" +
-                "area M2_Pipeworks Pipes pipe_01\nframes 30\ndamage player 4 - steam\n" +
-                "area M3_Habitation Hall hab_01\nframes 30\nspawn Denizen_Turret 5 0 5 turret\ndamage player 3 turret\nshow player\n" +
+                In("M1_Silos", "Entrance", "silo_01") + "spawn Denizen_Sturge 5 0 5 sturge\ndamage player 5 sturge\n" +
+                In("M2_Pipeworks", "Pipes", "pipe_01") + "damage player 4 - steam\n" +
+                In("M3_Habitation", "Hall", "hab_01") + "spawn Denizen_Turret 5 0 5 turret\ndamage player 3 turret\nshow player\n" +
                 "spawn DEN_Hopper 5 0 -5 hopper\ndamage player 1 hopper\nshow player\n");
             Assert.Contains("Damage 5 -> 10 from: denizen_sturge", log);
             Assert.Contains("Damage 4 -> 10 from:  steam", log);
@@ -126,9 +127,9 @@ namespace Tests
             string log = game.Play("perk Perk_Amalgamator Amalgamator\n" + Run + Start +
                 "area M3_Habitation Break M3_Habitation_BreakRoom safe\nframes 30\nmove player 10 0 0\n" +
                 "area M3_Habitation Hall hab_hall_01\nframes 300\nmove player 20 0 0\n" +
-                "area M3_Habitation Shaft M3_Habitation_Shaft_01\nframes 30\nshow player\ngui\n" +
-                "area M3_Habitation Habitation_BodyCavity cavity_01\nframes 30\n" +
-                "area M3_Habitation Hall hab_hall_01\nframes 30\nshow player\nshow game\n" +
+                In("M3_Habitation", "Shaft", "M3_Habitation_Shaft_01") + "show player\ngui\n" +
+                In("M3_Habitation", "Habitation_BodyCavity", "cavity_01") +
+                In("M3_Habitation", "Hall", "hab_hall_01") + "show player\nshow game\n" +
                 "call player ENT_Player.AddPerk Perk_Amalgamator 1 false\n");
             Assert.Contains("Security Shaft is sealed - pushed back to (10.00, 0.00, 0.00)", log);
             Assert.Contains("player.position = (10.00, 0.20, 0.00)", log);
@@ -143,19 +144,19 @@ namespace Tests
         public void SafeLevelOrTheRuleTurnedOffLeavesTheShaftOpen()
         {
             using var game = new GameFolder();
-            const string walk = "area M3_Habitation Hall hab_hall_01\nframes 30\narea M3_Habitation Shaft security_office safe\nframes 30\n";
+            string walk = In("M3_Habitation", "Hall", "hab_hall_01") + "area M3_Habitation Shaft security_office safe\nframes 30\n";
             Assert.DoesNotContain("Security Shaft is sealed", game.Play(Run + Start + walk));
             game.Edit("com.wkmods.superhardknuckle", "SecurityShaftNeedsBodyCavity", "false");
-            Assert.DoesNotContain("Security Shaft is sealed", game.Play(Run + Start + "area M3_Habitation Hall hab_hall_01\nframes 30\narea M3_Habitation Shaft M3_Habitation_Shaft_01\nframes 30\n"));
+            Assert.DoesNotContain("Security Shaft is sealed", game.Play(Run + Start + In("M3_Habitation", "Hall", "hab_hall_01") + In("M3_Habitation", "Shaft", "M3_Habitation_Shaft_01")));
         }
 
         [Fact]
         public void CavityCountsAsBeatenByRatKingChamberOrFlag()
         {
             using var game = new GameFolder();
-            const string into = "area M3_Habitation Hall hab_hall_01\nframes 30\narea M3_Habitation Habitation_BodyCavity cavity_01\nframes 30\n";
+            string into = In("M3_Habitation", "Hall", "hab_hall_01") + In("M3_Habitation", "Habitation_BodyCavity", "cavity_01");
             string rat = game.Play("prefab denizen Denizen_RatKing DEN_RatKing\n" + Run + Start + into +
-                "spawn Denizen_RatKing 30 0 0 rat\nframes 30\ndamage rat 5000\nframes 30\narea M3_Habitation Hall hab_hall_01\nframes 30\n");
+                "spawn Denizen_RatKing 30 0 0 rat\nframes 30\ndamage rat 5000\nframes 30\n" + In("M3_Habitation", "Hall", "hab_hall_01"));
             Assert.Contains("Body cavity beaten (came back after dealing with the Rat King)", rat);
             string chamber = game.Play("prefab entity Chamber UT_ChamberLoader\n" + Run + Start + into +
                 "spawn Chamber 0 0 0 chamber\ncall chamber UT_ChamberLoader.LeaveChamber\n");
