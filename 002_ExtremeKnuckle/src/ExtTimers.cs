@@ -54,7 +54,7 @@ namespace ExtremeKnuckle
             }
 
             // ---- Mother chase: Nest, 50 m -> 15 s -> escape at 100 m.
-            if (Ext.Zone != SHB.Zone.Nest) { SHB.Timers.MotherLeft = -1f; return; }
+            if (Ext.Zone != SHB.Zone.Nest) { if (SHB.Timers.MotherLeft >= 0f) motherDone = true; SHB.Timers.MotherLeft = -1f; return; }
             DEN_Mother m = DEN_Mother.instance;
             // If the Mother goes missing, inactive or dead during a chase, the chase ends and
             // counts as done.

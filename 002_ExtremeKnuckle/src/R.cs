@@ -76,7 +76,7 @@ namespace ExtremeKnuckle
         {
             if (o == null) return null;
             Type t = o.GetType();
-            string key = t.FullName + "::" + name;
+            string key = t.FullName + "::" + name + "/" + args.Length;
             MethodInfo mi;
             if (!methods.TryGetValue(key, out mi))
             {
