@@ -113,9 +113,9 @@ namespace SuperHardKnuckle
         // Item_Object in the world does NOT change what they sell.
         static void FixVendors()
         {
-            ENV_Vendor_Disk[] guys = UnityEngine.Object.FindObjectsByType<ENV_Vendor_Disk>(
+            ENV_Vendor_Disk[] diskVendors = UnityEngine.Object.FindObjectsByType<ENV_Vendor_Disk>(
                 FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-            foreach (ENV_Vendor_Disk g in guys)
+            foreach (ENV_Vendor_Disk g in diskVendors)
             {
                 // Each vendor is rewritten once per Reset, whether or not anything changed.
                 if (g == null || !seenVendors.Add(g.GetInstanceID())) continue;

@@ -122,7 +122,7 @@ namespace SuperHardKnuckle
         static Exception SettingInit_Finalizer(Exception __exception, GamemodeSetting setting)
         {
             if (__exception == null) return null;
-            if (setting == null || setting.id != "skmod_super") return __exception;
+            if (setting == null || setting.id != Mode.SettingId) return __exception;
             Plugin.Log.LogError("SUPER HARD button failed to build, removing it so the menu keeps working: " + __exception);
             Mode.Broken = true;
             return null;
@@ -155,7 +155,7 @@ namespace SuperHardKnuckle
         /// </summary>
         static bool ForcedId(string id)
         {
-            return id != null && id != "skmod_super" &&
+            return id != null && id != Mode.SettingId &&
                 ((Cfg.ForceHardMode.Value && Mode.HardIds.Contains(id)) ||
                  (Cfg.ForceSurvival.Value && Mode.SurvivalIds.Contains(id)));
         }
@@ -400,7 +400,7 @@ namespace SuperHardKnuckle
         static void SetGameFlag_Pre(string name, bool state)
         {
             // The mod's own cavity flag is ignored.
-            if (!Mode.IsActive() || name == "skmod_run_cavity_done") return;
+            if (!Mode.IsActive() || name == CavityRoute.Flag) return;
             // unlock_ flags are only kept out of the log; they still reach CavityRoute.
             if (!name.StartsWith("unlock_"))
                 Util.DebugOnce("flag" + name + state, "Game flag set: " + name + " = " + state + "   [" + Zones.Where + "]");

@@ -97,7 +97,7 @@ namespace SuperHardKnuckle
         // Clears saved flags left over from older versions.
         static void ClearOldSavedFlags()
         {
-            foreach (string flag in new[] { "skmod_buddy_given", "skmod_cavity_done" })
+            foreach (string flag in new[] { Buddy.OldSavedFlag, CavityRoute.OldSavedFlag })
             {
                 try
                 {

@@ -37,7 +37,7 @@ namespace SuperHardKnuckle
         private static float dbRetryAt;
         public static WKAssetDatabase Db()
         {
-            int scene = (int)SceneManager.GetActiveScene().handle;
+            int scene = SceneManager.GetActiveScene().handle;
             // Reloads when the scene or game manager changes, and retries a null database at most
             // every 5 seconds.
             if (scene != dbScene || CL_GameManager.gMan != dbGameManager || (dbCache == null && Time.unscaledTime >= dbRetryAt))

@@ -66,7 +66,7 @@ namespace SuperHardKnuckle
                     if (MotherLeft < 0f && !motherDone && dist < 35f)
                     {
                         MotherLeft = Cfg.MotherSeconds.Value;
-                        Util.Debug("Mother section: " + MotherLeft.ToString() + " seconds.");
+                        Util.Debug("Mother section: " + MotherLeft + " seconds.");
                     }
                     if (MotherLeft >= 0f)
                     {
@@ -145,7 +145,7 @@ namespace SuperHardKnuckle
             GameObject obj = Util.Spawn(prefab, spot, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f), parent);
             DEN_Remains_Active remains = obj != null ? obj.GetComponentInChildren<DEN_Remains_Active>(true) : null;
             if (remains != null) remains.active = true;
-            Util.Debug("Remains spawned at " + spot.ToString() + " (" + (obj != null ? obj.name : "failed") + ")");
+            Util.Debug("Remains spawned at " + spot + " (" + (obj != null ? obj.name : "failed") + ")");
             Hud.Flash("Something remains...");
         }
     }
