@@ -47,7 +47,7 @@ namespace ExtremeKnuckle
                 DEN_Remains_Active[] all = UnityEngine.Object.FindObjectsByType<DEN_Remains_Active>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
                 int alive = 0;
                 foreach (DEN_Remains_Active r in all)
-                    if (r != null && !((GameEntity)r).dead) alive++;
+                    if (r != null && !r.dead) alive++;
                 // No more than two live Remains at a time.
                 if (alive < 2) SHB.Timers.SpawnRemains();
                 else Ext.Debug("Remains timer: already 2 Remains hunting you.");
@@ -58,7 +58,7 @@ namespace ExtremeKnuckle
             DEN_Mother m = DEN_Mother.instance;
             // If the Mother goes missing, inactive or dead during a chase, the chase ends and
             // counts as done.
-            if (m == null || !m.gameObject.activeInHierarchy || ((GameEntity)m).dead)
+            if (m == null || !m.gameObject.activeInHierarchy || m.dead)
             {
                 if (SHB.Timers.MotherLeft >= 0f)
                 {
@@ -80,7 +80,7 @@ namespace ExtremeKnuckle
             {
                 SHB.Timers.MotherLeft = SHB.Cfg.MotherSeconds.Value;
                 SHB.Hud.Flash("SHE SEES YOU - RUN");
-                Ext.Debug("Mother: " + SHB.Timers.MotherLeft + " s to get " + Math.Round((double)MotherEscape, 0) + " m away.");
+                Ext.Debug("Mother: " + SHB.Timers.MotherLeft + " s to get " + Math.Round(MotherEscape, 0) + " m away.");
             }
             if (SHB.Timers.MotherLeft < 0f) return;
 
@@ -102,7 +102,7 @@ namespace ExtremeKnuckle
             try { m.Enrage(true); }
             catch (Exception e) { Ext.LogOnce("enrage", "Enrage failed: " + e.Message); }
             try { m.KillPlayer(); }
-            catch (Exception e) { Ext.LogOnce("mkill", "Mother kill failed: " + e.Message); ((GameEntity)p).Kill("mother"); }
+            catch (Exception e) { Ext.LogOnce("mkill", "Mother kill failed: " + e.Message); p.Kill("mother"); }
         }
     }
 

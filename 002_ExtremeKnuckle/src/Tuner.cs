@@ -44,14 +44,14 @@ namespace ExtremeKnuckle
             "meleeAttackHitDamage","projectileDamage","damage","explodeDamage","collisionDamage","drainDamage","attackDamage","meleeStaminaDamage"
         };
 
-        static readonly System.Reflection.Assembly GameAsm = typeof(Denizen).Assembly;
+        static readonly Assembly GameAsm = typeof(Denizen).Assembly;
         const BindingFlags F = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
         static readonly Dictionary<Type, FieldInfo[]> fieldCache = new Dictionary<Type, FieldInfo[]>();
 
         static FieldInfo[] Fields(Type t) {
             FieldInfo[] f;
             if (fieldCache.TryGetValue(t, out f)) return f;
-            var list = new System.Collections.Generic.List<FieldInfo>();
+            var list = new List<FieldInfo>();
             // DeclaredOnly on each level picks up private fields of base classes. The loop stops
             // at MonoBehaviour, so Unity's own fields are never scanned.
             for (var c = t; c != null && c != typeof(object) && c != typeof(MonoBehaviour); c = c.BaseType)
@@ -217,7 +217,7 @@ namespace ExtremeKnuckle
             if (hot) ht = 0.5f;
             // Zone is a single value, so hab excludes the other flags and this always yields
             // 0.6666667. A 3 s timer becomes 2 s.
-            if (hab) ht = UnityEngine.Mathf.Min(ht, 0.6666667f);
+            if (hab) ht = Mathf.Min(ht, 0.6666667f);
 
             int n = 0;
             try {
@@ -232,7 +232,7 @@ namespace ExtremeKnuckle
                     // The id is XORed with a constant so this pass keeps its own entry in done,
                     // separate from the plain id that First records. The timer pass and other
                     // passes therefore do not block each other on the same object.
-                    if (!done.Add(h.GetInstanceID() ^ unchecked((int)0x1111u))) continue;
+                    if (!done.Add(h.GetInstanceID() ^ 0x1111)) continue;
                     foreach (var m in h.modules) {
                         var t = m as HandholdModule_Timer;
                         if (t != null && t.onlyRunWhenHolding) { t.timer *= 0.5f; n++; }
