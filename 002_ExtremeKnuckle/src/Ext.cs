@@ -55,7 +55,7 @@ namespace ExtremeKnuckle
             if (s == null) return;
             // For our own settings, a null requirement list replaces the whole unlock with the
             // shared one. Other settings keep their unlock and just get an empty list.
-            bool mine = s.id == SettingId || s.id == "skmod_super";
+            bool mine = s.id == SettingId || s.id == Mode.SettingId;
             if (s.unlock == null || (mine && s.unlock.unlockRequirements == null))
                 s.unlock = SafeUnlock();
             if (s.unlock.unlockRequirements == null) s.unlock.unlockRequirements = new List<ProgressionUnlock.UnlockRequirement>();
@@ -115,7 +115,7 @@ namespace ExtremeKnuckle
                     Plugin.Log.LogError("Setting button '" + s.id + "' failed to build (the run setup screen still opens): " + e);
                     // Only our own settings are torn down on failure. A failing EXTREME is also
                     // pulled from every gamemode and kept out by EnsureInjected.
-                    if ((s.id == SettingId || s.id == "skmod_super"))
+                    if (s.id == SettingId || s.id == Mode.SettingId)
                     {
                         if (btn != null) UnityEngine.Object.Destroy(btn.gameObject);
                         if (s.id == SettingId) { Broken = true; RemoveEverywhere(); }
@@ -181,7 +181,7 @@ namespace ExtremeKnuckle
         {
             // EXTREME never forces itself. Null or empty ids are never forced.
             if (string.IsNullOrEmpty(id) || id == SettingId) return false;
-            if (id == "skmod_super" || id == "hardmode") return true;
+            if (id == Mode.SettingId || id == "hardmode") return true;
             try
             {
                 if (Mode.HardIds.Contains(id) || Mode.SurvivalIds.Contains(id)) return true;
@@ -235,7 +235,7 @@ namespace ExtremeKnuckle
                 list.RemoveAll(x => x != null && x.id == SettingId);
                 return;
             }
-            int superIdx = list.FindIndex(x => x != null && x.id == "skmod_super");
+            int superIdx = list.FindIndex(x => x != null && x.id == Mode.SettingId);
             // Gamemodes without SUPER HARD never get EXTREME.
             if (superIdx < 0) return; // SUPER HARD not in this gamemode
             if (!list.Any(x => x != null && x.id == SettingId))

@@ -21,7 +21,7 @@ namespace ExtremeKnuckle
         /// </summary>
         private static void P(Harmony h, Type t, string method, Type[] args, string prefix = null, string postfix = null, string finalizer = null, int priority = 400)
         {
-            var Hm = new Func<string, HarmonyMethod>(d => d == null
+            var hook = new Func<string, HarmonyMethod>(d => d == null
                 ? null
                 : new HarmonyMethod(typeof(Patches).GetMethod(d, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)) { priority = priority });
             try
@@ -30,7 +30,7 @@ namespace ExtremeKnuckle
                 // explicit argument types.
                 var orig = args == null ? AccessTools.Method(t, method) : AccessTools.Method(t, method, args);
                 if (orig == null) { failed++; Plugin.Log.LogWarning("EXTREME: method not found: " + (t != null ? t.Name : null) + "." + method); return; }
-                h.Patch(orig, prefix: Hm(prefix), postfix: Hm(postfix), finalizer: Hm(finalizer));
+                h.Patch(orig, prefix: hook(prefix), postfix: hook(postfix), finalizer: hook(finalizer));
                 ok++;
             }
             catch (Exception e) { failed++; Plugin.Log.LogWarning("EXTREME: patch " + (t != null ? t.Name : null) + "." + method + " failed: " + e.Message); }
@@ -192,7 +192,7 @@ namespace ExtremeKnuckle
             if (__exception == null) return null;
             Plugin.Log.LogError("Setting button '" + (__0 != null ? __0.id : "?") + "' failed to build: " + __exception);
             // Only a failure in the EXTREME button marks the mode broken.
-            if (__0 != null && __0.id == "skmod_extreme") Ext.Broken = true;
+            if (__0 != null && __0.id == Ext.SettingId) Ext.Broken = true;
             return null;
         }
 

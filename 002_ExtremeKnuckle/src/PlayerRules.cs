@@ -52,11 +52,11 @@ namespace ExtremeKnuckle
                 // Divides out SHB's applied multiplier, reapplies 1.5, then records 1.5 so the
                 // next tick leaves gravity alone. Example: base 10 at x1.2 is 12, and 12 / 1.2 *
                 // 1.5 = 15. A multiplier near zero is skipped to avoid dividing by it.
-                if (SHB.PlayerRules.gravityPlayer == player && Mathf.Abs(SHB.PlayerRules.appliedMult - 1.5f) > 0.001f && SHB.PlayerRules.appliedMult > 0.01f)
+                if (SHB.PlayerRules.gravityPlayer == player && Mathf.Abs(SHB.PlayerRules.appliedMult - Overrides.Gravity) > 0.001f && SHB.PlayerRules.appliedMult > 0.01f)
                 {
-                    player.gravity = player.gravity / SHB.PlayerRules.appliedMult * 1.5f;
-                    SHB.PlayerRules.appliedMult = 1.5f;
-                    Ext.Debug("Gravity set to x" + 1.5f + " -> " + player.gravity);
+                    player.gravity = player.gravity / SHB.PlayerRules.appliedMult * Overrides.Gravity;
+                    SHB.PlayerRules.appliedMult = Overrides.Gravity;
+                    Ext.Debug("Gravity set to x" + Overrides.Gravity + " -> " + player.gravity);
                 }
             }
             catch (System.Exception e) { Ext.LogOnce("grav", "Gravity rule failed: " + e.Message); }
@@ -200,7 +200,7 @@ namespace ExtremeKnuckle
             if (srcEnt is DEN_Teeth || type == "teeth") return "caught by Teeth";
             if (srcEnt is DEN_Face) return "caught by a Nightmare face";
             if (desc.Contains("crush")) return "crusher";
-            if (Ext.Sub(new[] { "delta" }))
+            if (Ext.Sub("delta"))
             {
                 if (desc.Contains("laser") || src != null && src.GetComponentInParent<DEN_Deathwall>() != null)
                     return "Delta Labs laser";
@@ -221,10 +221,10 @@ namespace ExtremeKnuckle
             // rule decides.
             if (type == "poison" || type == "hunger" || type == "nonlethal" || type == "drowned" || desc.Contains("steam")) return 1f;
             var zone = Ext.Zone;
-            if (zone == Zone.Nest && Ext.Sub(new[] { "hot zone", "hotzone", "hot-zone", "hot_zone" })) return 3f;
-            if (zone == Zone.Nest && Ext.Sub(new[] { "infested" }) && HasAny(desc, Bio)) return 2.5f;
-            if (zone == Zone.Abyss && Ext.Sub(new[] { "deadman", "dead man", "handle" })) return 2.5f;
-            if (zone == Zone.Habitation && Ext.Sub(new[] { "pier" }) && desc.Contains("fog")) return 3f;
+            if (zone == Zone.Nest && Ext.Sub("hot zone", "hotzone", "hot-zone", "hot_zone")) return 3f;
+            if (zone == Zone.Nest && Ext.Sub("infested") && HasAny(desc, Bio)) return 2.5f;
+            if (zone == Zone.Abyss && Ext.Sub("deadman", "dead man", "handle")) return 2.5f;
+            if (zone == Zone.Habitation && Ext.Sub("pier") && desc.Contains("fog")) return 3f;
             if (zone == Zone.Silos && HasAny(desc, Electric)) return 3f;
             return 1f;
         }

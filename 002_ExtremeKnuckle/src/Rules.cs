@@ -40,12 +40,12 @@ namespace ExtremeKnuckle
             var r = new EntityRule();
             var t = r.Tune;
 
-            bool nest = z == SHB.Zone.Nest, foundries = z == SHB.Zone.Pipeworks, cavity = z == SHB.Zone.Habitation, abyss = z == SHB.Zone.Abyss;
+            bool nest = z == SHB.Zone.Nest, pipeworks = z == SHB.Zone.Pipeworks, habitation = z == SHB.Zone.Habitation, abyss = z == SHB.Zone.Abyss;
 
             // Ticks come before hoppers so a tick never gets the hopper rule; in the Nest they
             // also get 3 extra copies.
             if (e is DEN_Hopper_Tick) { r.Name = "tick roach"; t.Speed = nest ? 2f : 1.5f; t.Detect = 2f; t.Set("drainDamage", nest ? 3f : 2f); if (nest) { t.Set("maxBloodDrain", 1.5f); r.ExtraCopies = 3; } return r; }
-            if (e is DEN_Hopper || (Has(n, "hopper") && !Has(n, "tick"))) { r.Name = "hopper roach"; t.Speed = 1.6f; t.Detect = 2f; t.Time = 0.5f; r.ExtraCopies = foundries ? 0 : 2; return r; }
+            if (e is DEN_Hopper || (Has(n, "hopper") && !Has(n, "tick"))) { r.Name = "hopper roach"; t.Speed = 1.6f; t.Detect = 2f; t.Time = 0.5f; r.ExtraCopies = pipeworks ? 0 : 2; return r; }
             // Placed before the roach exclusion below, so red roaches still get a rule; blasts
             // grow 1.5x in radius with damage unchanged.
             if (SHB.SpawnRules.IsRedRoach(n)) { r.Name = "red roach"; t.Speed = 1.5f; r.Escalates = false; r.Custom = g => Rules.ScaleExplosions(g.gameObject, 1.5f, 1f); return r; }
@@ -98,7 +98,7 @@ namespace ExtremeKnuckle
             }
             // Extra copies: 2 in the Nest, 3 in Pipeworks, none elsewhere. Blasts get 2x radius
             // and 3x damage.
-            if (e is DEN_Gasbag || Has(n, "gasbag")) { r.Name = nest ? "vernal gasbag" : "gasbag"; t.Speed = nest ? 1.75f : 2f; t.Detect = 2f; t.Set("explodeDamage", 3f).Set("explodeForce", 2f); r.ExtraCopies = nest ? 2 : foundries ? 3 : 0; r.Custom = g => Rules.ScaleExplosions(g.gameObject, 2f, 3f); return r; }
+            if (e is DEN_Gasbag || Has(n, "gasbag")) { r.Name = nest ? "vernal gasbag" : "gasbag"; t.Speed = nest ? 1.75f : 2f; t.Detect = 2f; t.Set("explodeDamage", 3f).Set("explodeForce", 2f); r.ExtraCopies = nest ? 2 : pipeworks ? 3 : 0; r.Custom = g => Rules.ScaleExplosions(g.gameObject, 2f, 3f); return r; }
             if (Has(n, "sprider", "spider"))  { r.Name = "Sprider"; t.Speed = 2f; t.Damage = 2.5f; t.Detect = 2f; t.Time = 0.4f; r.ExtraCopies = nest ? 4 : 0; return r; }
             if (Has(n, "aunt"))               { r.Name = "Grub Aunt"; t.Speed = 1.75f; t.Damage = 3f; t.Detect = 2f; r.ExtraCopies = nest ? 2 : 0; return r; }
             if (Has(n, "sister"))             { r.Name = "Grub Sister"; t.Speed = 1.5f; t.Time = 0.5f; t.Set("spotTime", 0.4f); return r; }
@@ -109,7 +109,7 @@ namespace ExtremeKnuckle
             if (!IsHostile(e)) return null;
             r.Name = e.GetType().Name;
             // no family matched: everything else rides the flat zone fallbacks.
-            if (cavity) { t.Detect = 1.75f; if (e is DEN_BasicDenizen || e is DEN_BasicFlier || e is DEN_BasicNavigator || e is DEN_GiantRoach) r.ExtraCopies = 2; }
+            if (habitation) { t.Detect = 1.75f; if (e is DEN_BasicDenizen || e is DEN_BasicFlier || e is DEN_BasicNavigator || e is DEN_GiantRoach) r.ExtraCopies = 2; }
             else if (nest) { t.Time = 0.5f; t.Detect = 1.5f; }
             else if (abyss) { t.Detect = 1.5f; }
             return r;

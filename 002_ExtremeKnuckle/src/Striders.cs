@@ -10,15 +10,15 @@ namespace ExtremeKnuckle
         /// speed and accel keep the values seen at first Track, so switching back restores them
         /// instead of compounding.
         /// </summary>
-        class S { public DEN_Strider d; public float speed, accel, onTime; public bool fast; }
-        static readonly List<S> list = new List<S>();
+        class TrackedStrider { public DEN_Strider strider; public float speed, accel, onTime; public bool fast; }
+        static readonly List<TrackedStrider> list = new List<TrackedStrider>();
 
         public static void Reset() { list.Clear(); }
 
         public static void Track(DEN_Strider d)
         {
-            for (int i = 0; i < list.Count; i++) if (list[i].d == d) return;
-            list.Add(new S { d = d, speed = d.speed, accel = d.acceleration });
+            for (int i = 0; i < list.Count; i++) if (list[i].strider == d) return;
+            list.Add(new TrackedStrider { strider = d, speed = d.speed, accel = d.acceleration });
         }
 
         public static void Tick()
@@ -30,9 +30,9 @@ namespace ExtremeKnuckle
             for (int i = list.Count - 1; i >= 0; i--)
             {
                 var s = list[i];
-                if (s.d == null) { list.RemoveAt(i); continue; }
+                if (s.strider == null) { list.RemoveAt(i); continue; }
                 // cheap distance gates first: this runs every frame
-                Vector3 sp = s.d.transform.position;
+                Vector3 sp = s.strider.transform.position;
                 var flat = new Vector2(pp.x - sp.x, pp.z - sp.z);
                 // 16 is 4 squared: within 4 units across, from 1 below to 8 above, and not
                 // hanging.
@@ -43,7 +43,7 @@ namespace ExtremeKnuckle
                 s.fast = fast;
                 // 1/0.9 is about 1.11, so roughly 11% faster.
                 float k = fast ? 1f / 0.9f : 1f;
-                s.d.speed = s.speed * k; s.d.acceleration = s.accel * k;
+                s.strider.speed = s.speed * k; s.strider.acceleration = s.accel * k;
                 if (fast) Ext.Debug("You stayed on a Strider for 4 s: it speeds up.");
             }
         }
