@@ -141,8 +141,7 @@ namespace Host
                 .FirstOrDefault(x => x.Name == name && x.GetParameters().Length == args.Length)
                 ?? throw new ScenarioError("no method " + typeMethod + " taking " + args.Length + " arguments");
             object self = m.IsStatic ? null : As(Target(target), t);
-            ParameterInfo[] ps = m.GetParameters();
-            object[] values = ps.Select((p, i) => Convert(args[i], p.ParameterType)).ToArray();
+            object[] values = m.GetParameters().Select((p, i) => Convert(args[i], p.ParameterType)).ToArray();
             object result = m.Invoke(self, values);
             Console.WriteLine("= " + (m.ReturnType == typeof(void) ? "done" : Format(result, 0)));
         }

@@ -184,14 +184,14 @@ namespace UnityEngine
             {
                 if (c is Transform) continue;
                 Component made = copy.AttachNew(c.GetType());
-                if (c is Behaviour b) ((Behaviour)made).enabledFlagCopy(b);
+                if (c is Behaviour b) ((Behaviour)made).CopyEnabledFlag(b);
                 map[c] = made;
             }
             foreach (Transform child in src.transform.children)
             {
-                GameObject cc = Shell(child.gameObject, map);
-                cc.transform.SetParent(copy.transform);
-                cc.transform.localPosition = child.localPosition;
+                GameObject childCopy = Shell(child.gameObject, map);
+                childCopy.transform.SetParent(copy.transform);
+                childCopy.transform.localPosition = child.localPosition;
             }
             return copy;
         }

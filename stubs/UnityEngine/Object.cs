@@ -191,7 +191,7 @@ namespace UnityEngine
             }
         }
         public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
-        internal void enabledFlagCopy(Behaviour from) { enabledFlag = from.enabledFlag; }
+        internal void CopyEnabledFlag(Behaviour from) { enabledFlag = from.enabledFlag; }
     }
 
     public class MonoBehaviour : Behaviour
