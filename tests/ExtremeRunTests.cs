@@ -5,7 +5,7 @@ using static Tests.GameFolder;
 
 namespace Tests
 {
-    /// <summary>J28, J32, J33, J35, J36, J38: EXTREME in a run, part 1.</summary>
+    /// <summary>EXTREME in a run: the player, the Mass, the timers, the Hunter, striders and the HUD.</summary>
     public class ExtremeRunTests
     {
         const string Run = "gamemode Campaign hardmode \"Hard Mode\" survival \"Survival\"\nselect Campaign skmod_extreme\nrun Campaign\n";

@@ -5,7 +5,7 @@ using static Tests.GameFolder;
 
 namespace Tests
 {
-    /// <summary>J29-J31, J34, J37: EXTREME in a run, part 2.</summary>
+    /// <summary>EXTREME in the world: enemy tuning, hazards, items and vendors, pressure and drones.</summary>
     public class ExtremeWorldTests
     {
         const string Run = "gamemode Campaign hardmode \"Hard Mode\" survival \"Survival\"\nselect Campaign skmod_extreme\nrun Campaign\n";

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>J1, J2: both plugins load in dependency order and keep their settings files.</summary>
+    /// <summary>Both plugins load in dependency order and keep their settings files.</summary>
     public class LoadTests
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>J3-J8, J27/J38 labels: the run setup screen and the mode switches.</summary>
+    /// <summary>The run setup screen and the mode switches.</summary>
     public class SetupTests
     {
         const string Basis =

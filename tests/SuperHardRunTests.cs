@@ -4,10 +4,10 @@ using static Tests.GameFolder;
 
 namespace Tests
 {
-    /// <summary>J9-J15, J22, J27: SUPER HARD in a run, part 1.</summary>
+    /// <summary>SUPER HARD in a run: zones, the player, grip, trinkets, the buddy, damage, the hammer and the cavity route.</summary>
     public class SuperHardRunTests
     {
-        const string Run = "gamemode Campaign hardmode \"Hard Mode\" survival \"Survival\"\nselect Campaign skmod_super\n";
+        const string SuperHardPicked = "gamemode Campaign hardmode \"Hard Mode\" survival \"Survival\"\nselect Campaign skmod_super\n";
         const string Start = "run Campaign\n";
 
         static string Section(string log, string from, string to = "> ")
@@ -24,7 +24,7 @@ namespace Tests
         public void ZoneComesFromRegionThenSubregionThenLevelAndTheLastKeyWins()
         {
             using var game = new GameFolder();
-            string log = game.Play(Run + Start +
+            string log = game.Play(SuperHardPicked + Start +
                 In("M1_Silos", "Pipeworks_A", "nest_01") +
                 In("Somewhere", "Silo_Nest_Link", "hall_01") +
                 In("Somewhere", "Else", "abyss_01") +
@@ -43,7 +43,7 @@ namespace Tests
         public void GravityOnceNestWaterPoisonsAndAnAbyssFallKills()
         {
             using var game = new GameFolder();
-            string log = game.Play(Run + Start + "frames 100\nshow player\n" +
+            string log = game.Play(SuperHardPicked + Start + "frames 100\nshow player\n" +
                 In("The_Nest", "Pools", "pool_01") + "set player swimming true\nframes 50\nshow player\nset player swimming false\n" +
                 In("Abyss", "Drop", "abyss_01") + "set player falling true\nset player curFallDistance 120\nframes 2\nshow player\n");
             Assert.Single(Regex.Matches(log, "Gravity x1.2"));
@@ -57,7 +57,7 @@ namespace Tests
         public void HangingGripDrainsInHangSecondsButNotWithInfiniteStamina()
         {
             using var game = new GameFolder();
-            string log = game.Play(Run + Start + "set player hands.0.hanging true\nframes 50\nshow player\nframes 150\nshow player\n" +
+            string log = game.Play(SuperHardPicked + Start + "set player hands.0.hanging true\nframes 50\nshow player\nframes 150\nshow player\n" +
                 "set player hands.0.gripStrength 100\nset player infiniteStamina true\nframes 50\nshow player\n");
             string[] shows = log.Split("> show player");
             Assert.Contains("{id=0, hanging=true, gripStrength=66.667", shows[1]);
@@ -70,7 +70,7 @@ namespace Tests
         {
             using var game = new GameFolder();
             string log = game.Play("prefab item Item_Lucky\nprefab item Item_Chain\ntrinket Trinket_Lucky Item_Lucky\ntrinket Trinket_Chain binding Item_Chain\n" +
-                Run + Start + "call Trinket_Lucky Trinket.Activate 0\ncall Trinket_Chain Trinket.Activate 0\nshow player\n");
+                SuperHardPicked + Start + "call Trinket_Lucky Trinket.Activate 0\ncall Trinket_Chain Trinket.Activate 0\nshow player\n");
             Assert.Contains("Trinket blocked: Trinket_Lucky", log);
             string items = Section(log, "show player").Split("Inventory.items = ")[1];
             Assert.Contains("Item_Chain", items);
@@ -83,7 +83,7 @@ namespace Tests
             using var game = new GameFolder();
             game.Play("frames 1\n");
             game.Edit("com.wkmods.superhardknuckle", "CalmingBuddyPetSeconds", "4");
-            string log = game.Play("prefab item Item_CalmingBuddy\ntrinket Trinket_CalmingBuddy Item_CalmingBuddy\n" + Run + Start +
+            string log = game.Play("prefab item Item_CalmingBuddy\ntrinket Trinket_CalmingBuddy Item_CalmingBuddy\n" + SuperHardPicked + Start +
                 "frames 300\nuse Item_CalmingBuddy\nframes 150\nshow player\nframes 100\nshow player\n");
             Assert.Contains("Calming Buddy is in the inventory.", log);
             Assert.Contains("Petted the Calming Buddy.", log);
@@ -97,7 +97,7 @@ namespace Tests
         {
             using var game = new GameFolder();
             string log = game.Play("prefab denizen Denizen_Sturge DEN_BasicFlier\nprefab denizen Denizen_Turret DEN_Turret\nprefab denizen DEN_Hopper DEN_Hopper\n" +
-                Run + Start +
+                SuperHardPicked + Start +
                 "damage player 5 - steam\n" +
                 In("M1_Silos", "Entrance", "silo_01") + "spawn Denizen_Sturge 5 0 5 sturge\ndamage player 5 sturge\n" +
                 In("M2_Pipeworks", "Pipes", "pipe_01") + "damage player 4 - steam\n" +
@@ -115,7 +115,7 @@ namespace Tests
         public void HammerHitsWeakerAndKeepsItsDamageFields()
         {
             using var game = new GameFolder();
-            string log = game.Play("prefab item Item_Hammer HandItem_Melee\n" + Run + Start + "spawn Item_Hammer 3 0 0 hammer\ncall hammer HandItem_Melee.Hit\nshow hammer\n");
+            string log = game.Play("prefab item Item_Hammer HandItem_Melee\n" + SuperHardPicked + Start + "spawn Item_Hammer 3 0 0 hammer\ncall hammer HandItem_Melee.Hit\nshow hammer\n");
             Assert.Equal(6f, Field(log, "HandItem_Melee.lastHitDamage"));
             Assert.Equal(10f, Field(log, "HandItem_Melee.damage"));
         }
@@ -124,7 +124,7 @@ namespace Tests
         public void ShaftIsSealedUntilTheBodyCavityIsBeaten()
         {
             using var game = new GameFolder();
-            string log = game.Play("perk Perk_Amalgamator Amalgamator\n" + Run + Start +
+            string log = game.Play("perk Perk_Amalgamator Amalgamator\n" + SuperHardPicked + Start +
                 "area M3_Habitation Break M3_Habitation_BreakRoom safe\nframes 30\nmove player 10 0 0\n" +
                 "area M3_Habitation Hall hab_hall_01\nframes 300\nmove player 20 0 0\n" +
                 In("M3_Habitation", "Shaft", "M3_Habitation_Shaft_01") + "show player\ngui\n" +
@@ -145,9 +145,9 @@ namespace Tests
         {
             using var game = new GameFolder();
             string walk = In("M3_Habitation", "Hall", "hab_hall_01") + "area M3_Habitation Shaft security_office safe\nframes 30\n";
-            Assert.DoesNotContain("Security Shaft is sealed", game.Play(Run + Start + walk));
+            Assert.DoesNotContain("Security Shaft is sealed", game.Play(SuperHardPicked + Start + walk));
             game.Edit("com.wkmods.superhardknuckle", "SecurityShaftNeedsBodyCavity", "false");
-            Assert.DoesNotContain("Security Shaft is sealed", game.Play(Run + Start + In("M3_Habitation", "Hall", "hab_hall_01") + In("M3_Habitation", "Shaft", "M3_Habitation_Shaft_01")));
+            Assert.DoesNotContain("Security Shaft is sealed", game.Play(SuperHardPicked + Start + In("M3_Habitation", "Hall", "hab_hall_01") + In("M3_Habitation", "Shaft", "M3_Habitation_Shaft_01")));
         }
 
         [Fact]
@@ -155,13 +155,13 @@ namespace Tests
         {
             using var game = new GameFolder();
             string into = In("M3_Habitation", "Hall", "hab_hall_01") + In("M3_Habitation", "Habitation_BodyCavity", "cavity_01");
-            string rat = game.Play("prefab denizen Denizen_RatKing DEN_RatKing\n" + Run + Start + into +
+            string rat = game.Play("prefab denizen Denizen_RatKing DEN_RatKing\n" + SuperHardPicked + Start + into +
                 "spawn Denizen_RatKing 30 0 0 rat\nframes 30\ndamage rat 5000\nframes 30\n" + In("M3_Habitation", "Hall", "hab_hall_01"));
             Assert.Contains("Body cavity beaten (came back after dealing with the Rat King)", rat);
-            string chamber = game.Play("prefab entity Chamber UT_ChamberLoader\n" + Run + Start + into +
+            string chamber = game.Play("prefab entity Chamber UT_ChamberLoader\n" + SuperHardPicked + Start + into +
                 "spawn Chamber 0 0 0 chamber\ncall chamber UT_ChamberLoader.LeaveChamber\n");
             Assert.Contains("Body cavity beaten (left the body cavity chamber)", chamber);
-            string flag = game.Play(Run + Start + "frames 30\ncall - CL_GameManager.SetGameFlag cavity_complete true \"\" false false\n");
+            string flag = game.Play(SuperHardPicked + Start + "frames 30\ncall - CL_GameManager.SetGameFlag cavity_complete true \"\" false false\n");
             Assert.Contains("Body cavity beaten (game flag cavity_complete)", flag);
         }
 
@@ -169,7 +169,7 @@ namespace Tests
         public void FlashShowsForFourSeconds()
         {
             using var game = new GameFolder();
-            string log = game.Play(Run + Start + "frames 30\ncall - CL_GameManager.SetGameFlag cavity_complete true \"\" false false\ngui\nframes 150\ngui\nframes 60\ngui\n");
+            string log = game.Play(SuperHardPicked + Start + "frames 30\ncall - CL_GameManager.SetGameFlag cavity_complete true \"\" false false\ngui\nframes 150\ngui\nframes 60\ngui\n");
             string[] guis = log.Split("> gui");
             Assert.Contains("gui: BODY CAVITY BEATEN", guis[1]);
             Assert.Contains("gui: BODY CAVITY BEATEN", guis[2]);
