@@ -272,11 +272,11 @@ namespace ExtremeKnuckle
                 }
 
                 // ---- force zones and hazards ----
-                foreach (var z2 in All<UT_ForceZone>()) {
-                    if (!First(z2)) continue;
-                    string p = Path(z2);
-                    if (silos) { R.Mul(z2, "forceMult", 1.75f); n++; }
-                    else if (pipes && Has(p, "steam")) { R.Mul(z2, "forceMult", 2.5f); n++; }
+                foreach (var forceZone in All<UT_ForceZone>()) {
+                    if (!First(forceZone)) continue;
+                    string p = Path(forceZone);
+                    if (silos) { R.Mul(forceZone, "forceMult", 1.75f); n++; }
+                    else if (pipes && Has(p, "steam")) { R.Mul(forceZone, "forceMult", 2.5f); n++; }
                 }
                 foreach (var t in All<UT_Timer>()) {
                     if (!First(t)) continue;

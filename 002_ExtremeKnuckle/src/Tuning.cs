@@ -116,7 +116,7 @@ namespace ExtremeKnuckle
             }
 
             if (Rules.IsHostile(e)) RecentHostiles.Add(e);
-            if (e is DEN_Strider s2) Striders.Track(s2);
+            if (e is DEN_Strider strider) Striders.Track(strider);
         }
 
         /// <summary>Extra copies right next to a source, capped per area.</summary>
