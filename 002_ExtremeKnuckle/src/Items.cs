@@ -77,8 +77,8 @@ namespace ExtremeKnuckle
                 catch { }
             }
 
-            ENV_Vendor_Disk[] disks = UnityEngine.Object.FindObjectsByType<ENV_Vendor_Disk>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-            foreach (ENV_Vendor_Disk d in disks)
+            ENV_Vendor_Disk[] diskVendors = UnityEngine.Object.FindObjectsByType<ENV_Vendor_Disk>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
+            foreach (ENV_Vendor_Disk d in diskVendors)
             {
                 if (d == null) continue;
                 // Without this guard every slow tick would triple the price again: 10, 30, 90 and
@@ -90,8 +90,8 @@ namespace ExtremeKnuckle
                 }
             }
 
-            ENV_Vendor_Event[] evs = UnityEngine.Object.FindObjectsByType<ENV_Vendor_Event>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-            foreach (ENV_Vendor_Event e in evs)
+            ENV_Vendor_Event[] eventVendors = UnityEngine.Object.FindObjectsByType<ENV_Vendor_Event>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
+            foreach (ENV_Vendor_Event e in eventVendors)
             {
                 if (e == null) continue;
                 if (pricedVendors.Add(e.GetInstanceID()))

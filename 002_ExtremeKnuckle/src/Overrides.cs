@@ -21,47 +21,47 @@ namespace ExtremeKnuckle
         /// </summary>
         private static List<KeyValuePair<ConfigEntryBase, object>> Targets()
         {
-            List<KeyValuePair<ConfigEntryBase, object>> t = new List<KeyValuePair<ConfigEntryBase, object>>();
-            void S(ConfigEntryBase e, object v) { if (e != null) t.Add(new KeyValuePair<ConfigEntryBase, object>(e, v)); }
+            List<KeyValuePair<ConfigEntryBase, object>> targets = new List<KeyValuePair<ConfigEntryBase, object>>();
+            void Set(ConfigEntryBase e, object v) { if (e != null) targets.Add(new KeyValuePair<ConfigEntryBase, object>(e, v)); }
             // force SUPER HARD-style values (EXTREME replaces whatever SUPER HARD left)
-            S(SHB.Cfg.ForceHardMode, true);
-            S(SHB.Cfg.ForceSurvival, true);
-            S(SHB.Cfg.DisableLeaderboards, true);
-            S(SHB.Cfg.GravityMult, Gravity);
-            S(SHB.Cfg.HangSeconds, 7f);
-            S(SHB.Cfg.HammerDamageMult, 0.35f);
-            S(SHB.Cfg.EngravedDoorChance, 0.8f);
-            S(SHB.Cfg.RemainsInterval, 240f);
-            S(SHB.Cfg.MassSpeedMult, 2.2f);
-            S(SHB.Cfg.HopperInstakill, true);
-            S(SHB.Cfg.TicksHoldOn, true);
-            S(SHB.Cfg.RedRoachExtra, 5);
-            S(SHB.Cfg.RedRoachSpawnSeconds, 10f);
-            S(SHB.Cfg.RedRoachMax, 16);
-            S(SHB.Cfg.TurretExtra, 3);
-            S(SHB.Cfg.BuddyEnabled, true);
-            S(SHB.Cfg.BuddyPetSeconds, 60f);
-            S(SHB.Cfg.SilosSturgeInterval, 12f);
-            S(SHB.Cfg.SilosSturgeMax, 16);
-            S(SHB.Cfg.SilosSturgeExtra, 3);
-            S(SHB.Cfg.SilosBloodbugExtra, 3);
-            S(SHB.Cfg.SilosMassMult, 0.5f);
-            S(SHB.Cfg.SturgeDamageMult, 3f);
-            S(SHB.Cfg.PipeworksBarnacleExtra, 4);
-            S(SHB.Cfg.PipeworksHopperExtra, 3);
-            S(SHB.Cfg.SteamDamageMult, 4f);
-            S(SHB.Cfg.CavityRoute, false);
-            S(SHB.Cfg.TeethSpeedMult, 3f);
-            S(SHB.Cfg.TeethStaysUntilHidden, true);
-            S(SHB.Cfg.VentThingSpeedMult, 3f);
-            S(SHB.Cfg.TurretDamageMult, 4f);
-            S(SHB.Cfg.TurretDroneChance, 1f);
-            S(SHB.Cfg.AbyssFaceCount, 8);
-            S(SHB.Cfg.AbyssFallDeath, 40f);
-            S(SHB.Cfg.NestBarnacleExtra, 5);
-            S(SHB.Cfg.MotherSeconds, 15f);
-            S(SHB.Cfg.NestWaterDps, 20f);
-            return t;
+            Set(SHB.Cfg.ForceHardMode, true);
+            Set(SHB.Cfg.ForceSurvival, true);
+            Set(SHB.Cfg.DisableLeaderboards, true);
+            Set(SHB.Cfg.GravityMult, Gravity);
+            Set(SHB.Cfg.HangSeconds, 7f);
+            Set(SHB.Cfg.HammerDamageMult, 0.35f);
+            Set(SHB.Cfg.EngravedDoorChance, 0.8f);
+            Set(SHB.Cfg.RemainsInterval, 240f);
+            Set(SHB.Cfg.MassSpeedMult, 2.2f);
+            Set(SHB.Cfg.HopperInstakill, true);
+            Set(SHB.Cfg.TicksHoldOn, true);
+            Set(SHB.Cfg.RedRoachExtra, 5);
+            Set(SHB.Cfg.RedRoachSpawnSeconds, 10f);
+            Set(SHB.Cfg.RedRoachMax, 16);
+            Set(SHB.Cfg.TurretExtra, 3);
+            Set(SHB.Cfg.BuddyEnabled, true);
+            Set(SHB.Cfg.BuddyPetSeconds, 60f);
+            Set(SHB.Cfg.SilosSturgeInterval, 12f);
+            Set(SHB.Cfg.SilosSturgeMax, 16);
+            Set(SHB.Cfg.SilosSturgeExtra, 3);
+            Set(SHB.Cfg.SilosBloodbugExtra, 3);
+            Set(SHB.Cfg.SilosMassMult, 0.5f);
+            Set(SHB.Cfg.SturgeDamageMult, 3f);
+            Set(SHB.Cfg.PipeworksBarnacleExtra, 4);
+            Set(SHB.Cfg.PipeworksHopperExtra, 3);
+            Set(SHB.Cfg.SteamDamageMult, 4f);
+            Set(SHB.Cfg.CavityRoute, false);
+            Set(SHB.Cfg.TeethSpeedMult, 3f);
+            Set(SHB.Cfg.TeethStaysUntilHidden, true);
+            Set(SHB.Cfg.VentThingSpeedMult, 3f);
+            Set(SHB.Cfg.TurretDamageMult, 4f);
+            Set(SHB.Cfg.TurretDroneChance, 1f);
+            Set(SHB.Cfg.AbyssFaceCount, 8);
+            Set(SHB.Cfg.AbyssFallDeath, 40f);
+            Set(SHB.Cfg.NestBarnacleExtra, 5);
+            Set(SHB.Cfg.MotherSeconds, 15f);
+            Set(SHB.Cfg.NestWaterDps, 20f);
+            return targets;
         }
 
         /// <summary>
